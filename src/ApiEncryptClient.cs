@@ -36,6 +36,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
         public ApiEncryptClient(Interface.ApiInfo apiInfo)
         {
             _apiInfo = apiInfo;
+            xhsRootUrl = Common.GetSettingsValue(ConfigSettingsEnums.XhsRootUrl) ?? xhsRootUrl;
 
             // Null members are dropped when this setting is used, but the request bodies in this
             // class are serialised through UstomConvert instead.

@@ -171,10 +171,10 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverPhone))
                 {
                     // A positional entry is trusted only when both dataTag and encryptedData match
-                    // this order and field. Otherwise the whole list is searched, so a reordered
-                    // or shortened response still maps back correctly.
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods[num]["dataTag"])
-                        || orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(pods[num]["encryptedData"]))
+                    // this order and field. Otherwise, or when the list has no entry at num, the
+                    // whole list is searched, so a reordered or shortened response still maps back.
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         // The fallback also requires errorCode 0. When nothing matches,
                         // FirstOrDefault gives null and the field is left unset rather than
@@ -196,8 +196,8 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverMobile))
                 {
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods[num]["dataTag"])
-                        || orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(pods[num]["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         info.ReceiverMobile = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["dataTag"]) == orderInfos[i].EOrderID && ConvertService.ConvertToString(a["encryptedData"]) == orderInfos[i].ReceiverMobile && ConvertService.ConvertToInt(a["errorCode"]) == 0).FirstOrDefault()?[name]);
                     }
@@ -212,8 +212,8 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverName))
                 {
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods[num]["dataTag"])
-                        || orderInfos[i].ReceiverName != ConvertService.ConvertToString(pods[num]["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverName != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         info.ReceiverName = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["dataTag"]) == orderInfos[i].EOrderID && ConvertService.ConvertToString(a["encryptedData"]) == orderInfos[i].ReceiverName && ConvertService.ConvertToInt(a["errorCode"]) == 0).FirstOrDefault()?[name]);
                     }
@@ -228,8 +228,8 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverAddress))
                 {
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods[num]["dataTag"])
-                        || orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(pods[num]["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         info.ReceiverAddress = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["dataTag"]) == orderInfos[i].EOrderID && ConvertService.ConvertToString(a["encryptedData"]) == orderInfos[i].ReceiverAddress && ConvertService.ConvertToInt(a["errorCode"]) == 0).FirstOrDefault()?[name]);
                     }
@@ -263,7 +263,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 var info = new orderSensitiveInfo { OrderNo = orderInfos[i].OrderNo, EOrderID = orderInfos[i].EOrderID };
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverPhone))
                 {
-                    if (orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(pods[num]["plainText"]))
+                    if (orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
                     {
                         // Matching by plainText only means two orders with the same value get the
                         // first matching index. That is harmless, since equal text gives the same
@@ -278,7 +278,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverMobile))
                 {
-                    if (orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(pods[num]["plainText"]))
+                    if (orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.ReceiverMobile = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].ReceiverMobile).FirstOrDefault()?["searchIndex"]);
                     }
@@ -290,7 +290,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverName))
                 {
-                    if (orderInfos[i].ReceiverName != ConvertService.ConvertToString(pods[num]["plainText"]))
+                    if (orderInfos[i].ReceiverName != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.ReceiverName = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].ReceiverName).FirstOrDefault()?["searchIndex"]);
                     }
@@ -302,7 +302,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverAddress))
                 {
-                    if (orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(pods[num]["plainText"]))
+                    if (orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.ReceiverAddress = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].ReceiverAddress).FirstOrDefault()?["searchIndex"]);
                     }
@@ -314,7 +314,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].KeyWordByPhone))
                 {
-                    if (orderInfos[i].KeyWordByPhone != ConvertService.ConvertToString(pods[num]["plainText"]))
+                    if (orderInfos[i].KeyWordByPhone != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.KeyWordByPhone = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].KeyWordByPhone).FirstOrDefault()?["searchIndex"]);
                     }
@@ -326,7 +326,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].KeyWordByText))
                 {
-                    if (orderInfos[i].KeyWordByText != ConvertService.ConvertToString(pods[num]["plainText"]))
+                    if (orderInfos[i].KeyWordByText != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.KeyWordByText = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].KeyWordByText).FirstOrDefault()?["searchIndex"]);
                     }

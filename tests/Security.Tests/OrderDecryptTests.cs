@@ -95,6 +95,10 @@ namespace Security.Tests
             Assert.Contains("13912345678", call.Result);
             Assert.False(other.IsSuccess);
             Assert.Null(other.Result);
+
+            // A plain phone is not sent, so the response is one entry short of the non-blank fields.
+            var shortened = new OrderDecrypt(Shops("1")).DecryptValue(false, "order_detail", "tester", new List<orderSensitiveInfo> { new orderSensitiveInfo { EOrderID = "E3", ReceiverPhone = "13800138000", ReceiverName = ArkServer.Encrypt("王五") } }, Guid.NewGuid());
+            Assert.Equal("王五", shortened[0].ReceiverName);
         }
 
         [Fact]

@@ -95,10 +95,10 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 {
                     actionPath = "data.batchDesensitise";
                 }
-                var decryptmodell = _apiClientEncrypt.BatchDecrypt(actionPath, actionType, appUserId, orderInfos, guid);
+                var decryptResult = _apiClientEncrypt.BatchDecrypt(actionPath, actionType, appUserId, orderInfos, guid);
                 // An empty or missing response returns the input list unchanged, so callers still
                 // see the encrypted values.
-                if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(decryptmodell)))
+                if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(decryptResult)))
                 {
                     return orderInfos;
                 }
@@ -115,8 +115,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                         }
                     });
                 }
-                var orderSensitiveInfo = SetDecryptData(isSensitive, orderInfos, decryptmodell);
-                return orderSensitiveInfo;
+                return SetDecryptData(isSensitive, orderInfos, decryptResult);
             }
             catch (Exception ex)
             {
@@ -131,12 +130,12 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
         {
             try
             {
-                var searchmodell = _apiClientEncrypt.BatchIndex(orderSensitiveInfos);
-                if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(searchmodell)))
+                var searchResult = _apiClientEncrypt.BatchIndex(orderSensitiveInfos);
+                if (string.IsNullOrWhiteSpace(ConvertService.ConvertToString(searchResult)))
                 {
                     return orderSensitiveInfos;
                 }
-                return SetSearchValue(orderSensitiveInfos, searchmodell);
+                return SetSearchValue(orderSensitiveInfos, searchResult);
 
             }
             catch (Exception ex)
@@ -156,11 +155,11 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
             // actionPath chosen in DecryptValue.
             var jd = jObject[isSensitive ? "desensitiseInfoList" : "dataInfoList"];
             var name = isSensitive ? "desensitisedData" : "decryptedData";
-            // Pods is consumed positionally: each non-blank field of each order takes the next
+            // Entries are consumed positionally: each non-blank field of each order takes the next
             // entry, in the order phone, mobile, name, address. This mirrors the order
             // BatchDecrypt is assumed to send them. With 2 orders holding 3 and 2 non-blank
             // fields, entries 0 to 2 belong to the first order and 3 to 4 to the second.
-            var pods = jd.AsEnumerable().ToList();
+            var entries = jd.AsEnumerable().ToList();
             var num = 0;
             for (var i = 0; i < orderInfos.Count; i++)
             {
@@ -173,8 +172,8 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                     // A positional entry is trusted only when both dataTag and encryptedData match
                     // this order and field. Otherwise, or when the list has no entry at num, the
                     // whole list is searched, so a reordered or shortened response still maps back.
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
-                        || orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         // The fallback also requires errorCode 0. When nothing matches,
                         // FirstOrDefault gives null and the field is left unset rather than
@@ -185,9 +184,9 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                     {
                         // On the positional path a non-zero errorCode leaves the field unset, the
                         // same result as a failed fallback lookup.
-                        if (ConvertService.ConvertToInt(pods[num]["errorCode"]) == 0)
+                        if (ConvertService.ConvertToInt(entries[num]["errorCode"]) == 0)
                         {
-                            info.ReceiverPhone = ConvertService.ConvertToString(pods[num][name]);
+                            info.ReceiverPhone = ConvertService.ConvertToString(entries[num][name]);
                         }
                     }
                     // Num advances for every non-blank input field even when the positional check
@@ -196,48 +195,48 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverMobile))
                 {
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
-                        || orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         info.ReceiverMobile = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["dataTag"]) == orderInfos[i].EOrderID && ConvertService.ConvertToString(a["encryptedData"]) == orderInfos[i].ReceiverMobile && ConvertService.ConvertToInt(a["errorCode"]) == 0).FirstOrDefault()?[name]);
                     }
                     else
                     {
-                        if (ConvertService.ConvertToInt(pods[num]["errorCode"]) == 0)
+                        if (ConvertService.ConvertToInt(entries[num]["errorCode"]) == 0)
                         {
-                            info.ReceiverMobile = ConvertService.ConvertToString(pods[num][name]);
+                            info.ReceiverMobile = ConvertService.ConvertToString(entries[num][name]);
                         }
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverName))
                 {
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
-                        || orderInfos[i].ReceiverName != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverName != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         info.ReceiverName = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["dataTag"]) == orderInfos[i].EOrderID && ConvertService.ConvertToString(a["encryptedData"]) == orderInfos[i].ReceiverName && ConvertService.ConvertToInt(a["errorCode"]) == 0).FirstOrDefault()?[name]);
                     }
                     else
                     {
-                        if (ConvertService.ConvertToInt(pods[num]["errorCode"]) == 0)
+                        if (ConvertService.ConvertToInt(entries[num]["errorCode"]) == 0)
                         {
-                            info.ReceiverName = ConvertService.ConvertToString(pods[num][name]);
+                            info.ReceiverName = ConvertService.ConvertToString(entries[num][name]);
                         }
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverAddress))
                 {
-                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["dataTag"])
-                        || orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["encryptedData"]))
+                    if (orderInfos[i].EOrderID != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["dataTag"])
+                        || orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["encryptedData"]))
                     {
                         info.ReceiverAddress = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["dataTag"]) == orderInfos[i].EOrderID && ConvertService.ConvertToString(a["encryptedData"]) == orderInfos[i].ReceiverAddress && ConvertService.ConvertToInt(a["errorCode"]) == 0).FirstOrDefault()?[name]);
                     }
                     else
                     {
-                        if (ConvertService.ConvertToInt(pods[num]["errorCode"]) == 0)
+                        if (ConvertService.ConvertToInt(entries[num]["errorCode"]) == 0)
                         {
-                            info.ReceiverAddress = ConvertService.ConvertToString(pods[num][name]);
+                            info.ReceiverAddress = ConvertService.ConvertToString(entries[num][name]);
                         }
                     }
                     num++;
@@ -256,14 +255,14 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
             // Same positional scheme as SetDecryptData, but it runs over six fields per order:
             // phone, mobile, name, address, KeyWordByPhone, KeyWordByText. Entries are matched by
             // plainText alone, with no order tag and no errorCode check.
-            var pods = jd.AsEnumerable().ToList();
+            var entries = jd.AsEnumerable().ToList();
             var num = 0;
             for (var i = 0; i < orderInfos.Count; i++)
             {
                 var info = new orderSensitiveInfo { OrderNo = orderInfos[i].OrderNo, EOrderID = orderInfos[i].EOrderID };
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverPhone))
                 {
-                    if (orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
+                    if (orderInfos[i].ReceiverPhone != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["plainText"]))
                     {
                         // Matching by plainText only means two orders with the same value get the
                         // first matching index. That is harmless, since equal text gives the same
@@ -272,67 +271,67 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                     }
                     else
                     {
-                        info.ReceiverPhone = ConvertService.ConvertToString(pods[num]["searchIndex"]);
+                        info.ReceiverPhone = ConvertService.ConvertToString(entries[num]["searchIndex"]);
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverMobile))
                 {
-                    if (orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
+                    if (orderInfos[i].ReceiverMobile != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.ReceiverMobile = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].ReceiverMobile).FirstOrDefault()?["searchIndex"]);
                     }
                     else
                     {
-                        info.ReceiverMobile = ConvertService.ConvertToString(pods[num]["searchIndex"]);
+                        info.ReceiverMobile = ConvertService.ConvertToString(entries[num]["searchIndex"]);
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverName))
                 {
-                    if (orderInfos[i].ReceiverName != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
+                    if (orderInfos[i].ReceiverName != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.ReceiverName = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].ReceiverName).FirstOrDefault()?["searchIndex"]);
                     }
                     else
                     {
-                        info.ReceiverName = ConvertService.ConvertToString(pods[num]["searchIndex"]);
+                        info.ReceiverName = ConvertService.ConvertToString(entries[num]["searchIndex"]);
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].ReceiverAddress))
                 {
-                    if (orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
+                    if (orderInfos[i].ReceiverAddress != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.ReceiverAddress = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].ReceiverAddress).FirstOrDefault()?["searchIndex"]);
                     }
                     else
                     {
-                        info.ReceiverAddress = ConvertService.ConvertToString(pods[num]["searchIndex"]);
+                        info.ReceiverAddress = ConvertService.ConvertToString(entries[num]["searchIndex"]);
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].KeyWordByPhone))
                 {
-                    if (orderInfos[i].KeyWordByPhone != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
+                    if (orderInfos[i].KeyWordByPhone != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.KeyWordByPhone = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].KeyWordByPhone).FirstOrDefault()?["searchIndex"]);
                     }
                     else
                     {
-                        info.KeyWordByPhone = ConvertService.ConvertToString(pods[num]["searchIndex"]);
+                        info.KeyWordByPhone = ConvertService.ConvertToString(entries[num]["searchIndex"]);
                     }
                     num++;
                 }
                 if (!string.IsNullOrWhiteSpace(orderInfos[i].KeyWordByText))
                 {
-                    if (orderInfos[i].KeyWordByText != ConvertService.ConvertToString(pods.ElementAtOrDefault(num)?["plainText"]))
+                    if (orderInfos[i].KeyWordByText != ConvertService.ConvertToString(entries.ElementAtOrDefault(num)?["plainText"]))
                     {
                         info.KeyWordByText = ConvertService.ConvertToString(jd.Where(a => ConvertService.ConvertToString(a["plainText"]) == orderInfos[i].KeyWordByText).FirstOrDefault()?["searchIndex"]);
                     }
                     else
                     {
-                        info.KeyWordByText = ConvertService.ConvertToString(pods[num]["searchIndex"]);
+                        info.KeyWordByText = ConvertService.ConvertToString(entries[num]["searchIndex"]);
                     }
                     num++;
                 }

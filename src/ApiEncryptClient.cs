@@ -89,7 +89,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 version = Version, //版本固定     
                 sign = GetSign(method, time.GetSecondsTimeStamp()), //签名机制  
                 timestamp = time.GetSecondsTimeStamp(), //时间戳 精确到秒
-                method = method.ToString(),
+                method = method,
                 accessToken = _apiInfo.SessionKey,
                 dataList = dataList,
                 actionType = actionType,
@@ -199,7 +199,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 version = Version, //版本固定     
                 sign = GetSign(method, time.GetSecondsTimeStamp()), //签名机制  
                 timestamp = time.GetSecondsTimeStamp(), //时间戳 精确到秒
-                method = method.ToString(),
+                method = method,
                 accessToken = _apiInfo.SessionKey,
                 dataList = dataList
             };
@@ -302,7 +302,7 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                 version = Version, //版本固定     
                 sign = GetSign(method, time.GetSecondsTimeStamp()), //签名机制  
                 timestamp = time.GetSecondsTimeStamp(), //时间戳 精确到秒
-                method = method.ToString(),
+                method = method,
                 refreshToken = _apiInfo.RefreshKey
             };
             string json = UstomConvert.ToJson(pams);
@@ -344,15 +344,15 @@ namespace Torvoza.Brineren.Api.XiaoHongShuSafe
                     _apiInfo.RefreshKeyExpireTime = root.data.refreshTokenExpiresAt.StampToDateTime();
                     //授权状态改为已授权 保存授权信息到数据库
                     var enSesKey = Common.Encode(_apiInfo.SessionKey, GlobalStaticVariable.SetKEY, GlobalStaticVariable.SetVI);
-                    var ssessTime = _apiInfo.SessionKeyExpireTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    var sessionExpireTime = _apiInfo.SessionKeyExpireTime.ToString("yyyy-MM-dd HH:mm:ss");
                     var enRefKey = Common.Encode(_apiInfo.RefreshKey, GlobalStaticVariable.SetKEY, GlobalStaticVariable.SetVI);
-                    var sref = _apiInfo.RefreshKeyExpireTime.ToString("yyyy-MM-dd HH:mm:ss");
+                    var refreshExpireTime = _apiInfo.RefreshKeyExpireTime.ToString("yyyy-MM-dd HH:mm:ss");
                     var shopid = root.data.sellerId;
                     // Values are joined with commas and matched by position to the column list, so
                     // a token or seller id containing a comma would shift every later value.
                     new NewDal.KS2_Commons().UpdateTableColumnValue("ThirdPlatformManagement", "AutoID",
                         _apiInfo.AutoID, "SessionKey,SessionKeyExpireTime,RefreshKey,RefreshKeyExpireTime,ShopID,AuthStatus,Operator,UpdateTime",
-                        enSesKey + "," + ssessTime + "," + enRefKey + "," + sref + "," + shopid + ",1,SYSTEM," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
+                        enSesKey + "," + sessionExpireTime + "," + enRefKey + "," + refreshExpireTime + "," + shopid + ",1,SYSTEM," + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
                 else
                 {
